@@ -1,5 +1,4 @@
 using Avalonia.Threading;
-using LCleanerGUI.Commands;
 using LCleanerGUI.Core;
 using System.Collections.ObjectModel;
 using System.Security.Cryptography;
