@@ -35,10 +35,10 @@ public class DuplicateFinderViewModel : ViewModelBase
     public string WastedTotalText => FileHelper.FormatSize(_wastedTotal);
     public bool CanScan => !IsScanning;
     /// <summary>
-    /// Groups.Count does not notify on its own, so every place that changes Groups raises CanDelete
-    /// by hand.
+    /// Deleting needs at least one ticked copy. Neither Groups nor the ticks notify on their own, so
+    /// every place that changes Groups raises CanDelete by hand, and each tick raises it too.
     /// </summary>
-    public bool CanDelete => !IsScanning && Groups.Count > 0;
+    public bool CanDelete => !IsScanning && Groups.Any(g => g.Files.Any(f => f.Selected));
 
     public async Task ScanAsync()
     {
@@ -56,7 +56,10 @@ public class DuplicateFinderViewModel : ViewModelBase
             // Largest reclaimable space first, so the most useful groups sit at the top of the
             // list.
             foreach (var g in groups.OrderByDescending(g => g.WastedSize))
+            {
                 Groups.Add(g);
+                foreach (var f in g.Files) f.PropertyChanged += (_, _) => OnPropertyChanged(nameof(CanDelete));
+            }
             WastedTotal = groups.Sum(g => g.WastedSize);
             StatusText = Groups.Count > 0
                 ? $"{Groups.Count} groupes de doublons — {WastedTotalText} récupérables"

@@ -87,7 +87,7 @@ public class HealthCheckViewModel : ViewModelBase
     public string StatusText { get => _statusText; set => Set(ref _statusText, value); }
     public int ScanProgressPercent { get => _scanProgressPercent; set => Set(ref _scanProgressPercent, value); }
     public string CurrentScanLabel { get => _currentScanLabel; set => Set(ref _currentScanLabel, value); }
-    public bool IsCleaning { get => _isCleaning; set { Set(ref _isCleaning, value); OnPropertyChanged(nameof(CanClean)); } }
+    public bool IsCleaning { get => _isCleaning; set { Set(ref _isCleaning, value); OnPropertyChanged(nameof(CanScan)); OnPropertyChanged(nameof(CanClean)); } }
     public bool CanScan => !IsScanning && !IsCleaning;
     public bool CanClean => HasResults && !IsScanning && !IsCleaning;
     public string CleanResult { get => _cleanResult; set => Set(ref _cleanResult, value); }

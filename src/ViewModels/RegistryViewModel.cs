@@ -81,7 +81,11 @@ namespace LCleanerGUI.ViewModels
             {
                 // Higher severities are listed first, assuming the enum orders High above Medium
                 // above Low.
-                foreach (var i in found.OrderByDescending(i => i.Severity)) Issues.Add(i);
+                foreach (var i in found.OrderByDescending(i => i.Severity))
+                {
+                    Issues.Add(i);
+                    i.PropertyChanged += (_, _) => OnPropertyChanged(nameof(CanFix));
+                }
                 StatusText = Issues.Count > 0
                     ? $"{Issues.Count} problèmes détectés"
                     : "Registre en bonne santé ✓";
