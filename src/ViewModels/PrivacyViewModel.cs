@@ -1,12 +1,34 @@
-// SKELETON: placeholder so the build links; replace with the real implementation.
-using System.Collections.ObjectModel;
+using LCleanerGUI.Core;
+
 namespace LCleanerGUI.ViewModels;
-public class PrivacyViewModel : ViewModelBase
+
+/// <summary>
+/// The privacy traces page: the cleaner's scan and clean fixed on PrivacyCleaner, under the names
+/// this view binds (IsBusy, Status, TotalSizeText).
+/// </summary>
+public class PrivacyViewModel : CleanerViewModel
 {
-    public bool IsBusy { get; set; }
-    public string TotalSizeText { get; set; } = "";
-    public ObservableCollection<CleanItemVM> Items { get; } = new();
-    public string Status { get; set; } = "";
-    public Task ScanAsync() => Task.CompletedTask;
-    public Task CleanAsync() => Task.CompletedTask;
+    /// <summary>PrivacyCleaner's place in CleanerViewModel's module list.</summary>
+    private const int PrivacyModule = 3;
+
+    public PrivacyViewModel()
+    {
+        SelectedModuleIndex = PrivacyModule;
+        StatusText = "Cliquez sur « Analyser les traces » pour rechercher les traces d'activité";
+        // Each name the view binds is raised again when the base member it reads changes.
+        PropertyChanged += (_, e) =>
+        {
+            switch (e.PropertyName)
+            {
+                case nameof(IsScanning) or nameof(IsCleaning): OnPropertyChanged(nameof(IsBusy)); break;
+                case nameof(StatusText): OnPropertyChanged(nameof(Status)); break;
+                case nameof(TotalSelected): OnPropertyChanged(nameof(TotalSizeText)); break;
+            }
+        };
+    }
+
+    public bool IsBusy => IsScanning || IsCleaning;
+    public string Status => StatusText;
+    /// <summary>Every row stays selected on this page, so the selected total is the whole scan.</summary>
+    public string TotalSizeText => FileHelper.FormatSize(TotalSelected);
 }
