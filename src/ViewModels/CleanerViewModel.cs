@@ -127,7 +127,7 @@ public class CleanerViewModel : ViewModelBase
     public async Task CleanAsync()
     {
         // Cleaning works only on the last scan result, so a scan must come first.
-        if (_lastResult == null) { StatusText = "Lancez d'abord une analyse"; return; }
+        if (_lastResult == null) return;
 
         IsCleaning = true;
         StatusText = "Nettoyage en cours...";

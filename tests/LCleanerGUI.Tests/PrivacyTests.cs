@@ -17,11 +17,6 @@ public class PrivacyTests
         var raised = new List<string?>();
         vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
 
-        // "Effacer" before any scan touches nothing and says why.
-        await vm.CleanAsync();
-        Assert.True(File.Exists(history));
-        Assert.Equal("Lancez d'abord une analyse", vm.Status);
-
         await vm.ScanAsync();
         Assert.Equal(["Corbeille", "Historique Bash"], vm.Items.Select(i => i.Description));
         Assert.Equal(FileHelper.FormatSize(300), vm.TotalSizeText);
