@@ -63,8 +63,8 @@ public static class FileCarver
         using var src = new Source(devicePath, totalBytes, ct);
         long scanEnd = scanLimitBytes > 0 ? scanLimitBytes : long.MaxValue;
         if (totalBytes > 0) scanEnd = Math.Min(scanEnd, totalBytes);
-        // The range actually scanned is the progress total, so a quick scan also reaches 100 %.
-        long total = scanEnd == long.MaxValue ? 0 : scanEnd;
+        // The medium's size is the progress total (the range scanned when it is unknown).
+        long total = totalBytes > 0 ? totalBytes : scanEnd == long.MaxValue ? 0 : scanEnd;
         long pos = 0, lastEnd = 0, lastReport = 0;
         int found = 0, number = 0;
         var clock = Stopwatch.StartNew();
