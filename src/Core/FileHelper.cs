@@ -28,8 +28,9 @@ public static class FileHelper
     }
 
     public static string HomeDir() => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-    public static string LocalAppData() => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-    public static string RoamingAppData() => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    // DoNotVerify: the folder may not exist yet (a new account); its path is still the right one.
+    public static string LocalAppData() => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+    public static string RoamingAppData() => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
     /// <summary>The Windows folder; "" off Windows.</summary>
     public static string WinDir() => Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 
