@@ -90,12 +90,17 @@ public class DiskImageViewModel : ViewModelBase
         var snaps = await Task.Run(() => FileHelper.QueryDrives(true));
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
+            // A ComboBox drops an index it receives while its list is empty, so both selections are
+            // withdrawn during the reload and given back once the list is filled.
+            int src = SrcIndex, target = TargetIndex;
+            SrcIndex = TargetIndex = -1;
             Volumes.Clear();
             foreach (var s in snaps)
             {
                 string lab = string.IsNullOrWhiteSpace(s.Label) ? "" : $" « {s.Label} »";
                 Volumes.Add(new DriveOpt { Letter = s.Letter, Size = s.TotalSize, Display = $"{s.Letter}{lab} — {s.Kind} ({FileHelper.FormatSize(s.TotalSize)})" });
             }
+            SrcIndex = src; TargetIndex = target;
         });
     }
 

@@ -68,6 +68,10 @@ public class DriveWiperViewModel : ViewModelBase
         var snaps = await Task.Run(() => FileHelper.QueryDrives(false));
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
+            // A ComboBox drops an index it receives while its list is empty or being rebuilt, so
+            // the selection is withdrawn during the reload and given back once the list is filled.
+            var keep = _selectedDriveIndex;
+            SelectedDriveIndex = -1;
             Drives.Clear();
             foreach (var s in snaps)
             {
@@ -78,6 +82,7 @@ public class DriveWiperViewModel : ViewModelBase
                     FreeText = FileHelper.FormatSize(s.FreeSpace)
                 });
             }
+            SelectedDriveIndex = keep;
             UpdateFreeSpace();
             // CanWipe depends on Drives.Count, which raises no notification of its own.
             OnPropertyChanged(nameof(CanWipe));

@@ -140,8 +140,13 @@ namespace LCleanerGUI.ViewModels
         public async Task LoadDrivesAsync()
         {
             var list = await Task.Run(BuildDriveList);
+            // A ComboBox drops an index it receives while its list is empty, so the selection is
+            // withdrawn during the reload and given back once the list is filled.
+            var keep = DriveIndex;
+            DriveIndex = -1;
             Drives.Clear();
             foreach (var d in list) Drives.Add(d);
+            DriveIndex = keep;
             // sélectionne le premier disque amovible ou USB
             var pick = Drives.FirstOrDefault(x => x.Display.Contains("Amovible") || x.Display.Contains("USB"));
             if (pick != null) DriveIndex = Drives.IndexOf(pick);

@@ -53,6 +53,9 @@ public class RepairViewModel : ViewModelBase
 
     private void Fill(List<DriveSnapshot> drives, List<WinDisks.PhysDisk> disks, string? keep)
     {
+        // A ComboBox drops an index it receives while its list is empty, so both selections are
+        // withdrawn during the reload and given again once the lists are filled.
+        SelectedIndex = RawIndex = -1;
         Drives.Clear();
         foreach (var s in drives)
         {

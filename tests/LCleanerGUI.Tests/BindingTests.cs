@@ -105,4 +105,17 @@ public class BindingTests
         Assert.Equal(new[] { kept }, vm.Issues);
         w.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Drive_list_shows_the_drive_it_will_wipe_once_loaded()
+    {
+        var vm = new DriveWiperViewModel();
+        var view = new DriveWiperView();
+        var w = Show(view, vm);
+        for (int i = 0; i < 40 && vm.Drives.Count == 0; i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+
+        Assert.NotEmpty(vm.Drives);
+        Assert.Equal(vm.SelectedDriveIndex, Find<ComboBox>(view).First().SelectedIndex);
+        w.Close();
+    }
 }
