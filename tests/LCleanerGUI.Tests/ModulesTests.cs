@@ -83,7 +83,7 @@ public class ModulesTests
     [Fact]
     public void Headless_run_without_id_cleans_system_browsers_packages_but_not_privacy_and_logs_the_run()
     {
-        using var t = SchedulerTests.HomeWithDataFolder();
+        using var t = new TempHome();
         var files = new[]
         {
             Path.Combine(t.Tmp, "job.tmp"),
@@ -105,7 +105,7 @@ public class ModulesTests
     [Fact]
     public void Headless_run_of_a_saved_schedule_cleans_its_scope_only()
     {
-        using var t = SchedulerTests.HomeWithDataFolder();
+        using var t = new TempHome();
         var history = t.File(".bash_history", 40);
         var cache = t.File(".cache/pip/wheels/w.whl", 200);
         ScheduleStore.Save(new CleanSchedule { Id = "s1", Name = "Traces", Scope = CleanScope.Privacy });
@@ -122,7 +122,7 @@ public class ModulesTests
     [Fact]
     public void Run_history_goes_to_the_chosen_log_folder_newest_first_and_capped()
     {
-        using var t = SchedulerTests.HomeWithDataFolder();
+        using var t = new TempHome();
         var logs = Path.Combine(t.Root, "logs");
         new AppSettings { LogFolder = logs }.Save();
         var start = new DateTime(2025, 1, 1);

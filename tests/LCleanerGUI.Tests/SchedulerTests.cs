@@ -5,17 +5,6 @@ namespace LCleanerGUI.Tests;
 
 public class SchedulerTests
 {
-    /// <summary>
-    /// A temp home with ~/.local/share: without it LocalAppData() is "" and the data folder would be
-    /// relative to the working directory.
-    /// </summary>
-    internal static TempHome HomeWithDataFolder()
-    {
-        var t = new TempHome();
-        Directory.CreateDirectory(Path.Combine(t.Home, ".local", "share"));
-        return t;
-    }
-
     static readonly string[] FrenchDays = ["dimanche", "lundi", "mardi", "mercredi", "jeudi", "vendredi", "samedi"];
 
     /// <summary>A draft as the editor fills it: weekly on the given day, System and Privacy ticked.</summary>
@@ -35,7 +24,7 @@ public class SchedulerTests
     [Fact]
     public async Task A_saved_task_is_stored_listed_edited_switched_off_and_deleted()
     {
-        using var t = HomeWithDataFolder();
+        using var t = new TempHome();
         var vm = Draft("Hebdo", DayOfWeek.Friday, "9:30");
         await vm.SaveAsync();
 
@@ -67,7 +56,7 @@ public class SchedulerTests
     [Fact]
     public async Task Run_now_cleans_the_tasks_scope_and_adds_a_run_to_the_history()
     {
-        using var t = HomeWithDataFolder();
+        using var t = new TempHome();
         var history = t.File(".bash_history", 64);
         var vm = Draft("Traces", DayOfWeek.Monday);
         vm.DraftSystem = false;
@@ -86,7 +75,7 @@ public class SchedulerTests
     [Fact]
     public void CanSave_needs_a_name_a_valid_time_and_day_and_a_target()
     {
-        using var t = HomeWithDataFolder();
+        using var t = new TempHome();
         var vm = Draft("Ok", DayOfWeek.Monday);
         Assert.True(vm.CanSave);
 
@@ -113,7 +102,7 @@ public class SchedulerTests
     [Fact]
     public async Task NextRunText_of_a_weekly_task_names_the_next_such_day()
     {
-        using var t = HomeWithDataFolder();
+        using var t = new TempHome();
         var now = DateTime.Now;
         var tomorrow = now.Date.AddDays(1);
         await Draft("Demain", tomorrow.DayOfWeek).SaveAsync();

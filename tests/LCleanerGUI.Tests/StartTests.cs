@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using LCleanerGUI.Core;
 
 namespace LCleanerGUI.Tests;
 
@@ -23,13 +24,19 @@ public class StartTests
     }
 
     [Fact]
-    public void Clean_start_runs_without_a_window_and_prints_its_totals()
+    public void Clean_start_cleans_without_a_window_records_the_run_and_prints_its_totals()
     {
         using var t = new TempHome();
+        var thumb = t.File(".cache/thumbnails/normal/a.png", 3000);
         var (code, stdout, stderr) = Start(t, TimeSpan.FromMinutes(2), "--clean");
 
         Assert.True(code == 0, stderr);
-        Assert.Matches(@"^Nettoyage terminé : \d+ éléments? supprimés?, \S+ [oKMGT]o? libérés?\.$", stdout.Trim());
+        Assert.False(File.Exists(thumb));
+        var run = Assert.Single(ScheduleStore.Runs());
+        // The temp folder also holds the updater's log, written by the program as it starts.
+        Assert.Equal(("", false), (run.Profile, run.Manual));
+        Assert.True(run.Freed >= 3000);
+        Assert.Equal($"Nettoyage terminé : {run.Items} éléments supprimés, {FileHelper.FormatSize(run.Freed)} libérés.", stdout.Trim());
     }
 
     /// <summary>Runs the built program with HOME, TMPDIR and its working folder in the test's folder.</summary>
