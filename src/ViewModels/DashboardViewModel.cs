@@ -191,13 +191,13 @@ namespace LCleanerGUI.ViewModels
         public void Go(string page) => Navigate?.Invoke(page);
 
         [DllImport("kernel32.dll")]
-        private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX lpBuffer);
+        internal static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX lpBuffer);
 
         /// <summary>
         /// Field order and widths must match the native layout; reordering breaks the call.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct MEMORYSTATUSEX
+        internal struct MEMORYSTATUSEX
         {
             public uint dwLength;
             public uint dwMemoryLoad;

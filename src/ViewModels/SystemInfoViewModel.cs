@@ -249,8 +249,9 @@ public static class Machine
     {
         if (FileHelper.IsWindows)
         {
-            var mem = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>() };
-            return GlobalMemoryStatusEx(ref mem) ? ((long)mem.ullTotalPhys, (long)mem.ullAvailPhys) : (0, 0);
+            // The dashboard's own call: dwLength must be the struct size.
+            var mem = new DashboardViewModel.MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<DashboardViewModel.MEMORYSTATUSEX>() };
+            return DashboardViewModel.GlobalMemoryStatusEx(ref mem) ? ((long)mem.ullTotalPhys, (long)mem.ullAvailPhys) : (0, 0);
         }
         try
         {
@@ -399,23 +400,5 @@ public static class Machine
             return new ProcInfo(p.Pid, p.Name, p.Memory, d.User is { Length: > 0 } ? d.User : "—",
                 d.Command is { Length: > 0 } ? d.Command : p.Name, p.Pid <= 4 || p.Session == 0 || !mine);
         }).ToList();
-    }
-
-    [DllImport("kernel32.dll")]
-    private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX lpBuffer);
-
-    /// <summary>Field order and widths must match the native layout.</summary>
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MEMORYSTATUSEX
-    {
-        public uint dwLength;
-        public uint dwMemoryLoad;
-        public ulong ullTotalPhys;
-        public ulong ullAvailPhys;
-        public ulong ullTotalPageFile;
-        public ulong ullAvailPageFile;
-        public ulong ullTotalVirtual;
-        public ulong ullAvailVirtual;
-        public ulong ullAvailExtendedVirtual;
     }
 }
