@@ -1,10 +1,13 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.VisualTree;
 using LCleanerGUI.Core;
 using LCleanerGUI.Services;
 using LCleanerGUI.ViewModels;
+using LCleanerGUI.Views;
 using Velopack;
 
 namespace LCleanerGUI.Tests;
@@ -103,5 +106,26 @@ public class OptionsTests
         Assert.False(vm.UpdateAvailable);
         Assert.True(vm.HasUpdateMessage);
         Assert.Contains("version installée", vm.UpdateMessage);
+    }
+
+    // The page's margins count in what scrolls: scrolled to its end at the window's own size, the
+    // save button is whole inside the visible part of the page.
+    [AvaloniaFact]
+    public void The_options_page_scrolls_to_its_save_button_in_the_window()
+    {
+        using var t = new TempHome();
+        SetUpVelopack();
+        var window = new MainWindow();
+        window.Show();
+        window.Open("options");
+        window.UpdateLayout();
+        Assert.Equal(new Size(1180, 760), window.ClientSize);
+        var page = window.GetVisualDescendants().OfType<OptionsView>().Single();
+        var scroll = page.GetVisualDescendants().OfType<ScrollViewer>().First();
+        scroll.ScrollToEnd();
+        window.UpdateLayout();
+        var save = page.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Enregistrer les options");
+        Assert.InRange(save.TranslatePoint(new Point(0, save.Bounds.Height), scroll)!.Value.Y, 0, scroll.Viewport.Height);
+        window.Close();
     }
 }
