@@ -8,7 +8,7 @@ namespace LCleanerGUI.Core;
 public readonly record struct DeleteReport(int Count, long Freed);
 
 /// <summary>One ready drive as the drive lists show it.</summary>
-public sealed record DriveSnapshot(string Name, string Letter, string Label, string Kind, long TotalSize, long FreeSpace);
+public sealed record DriveSnapshot(string Name, string Letter, string Label, string Kind, long TotalSize, long FreeSpace, long TotalFreeSpace);
 
 /// <summary>File-system, PowerShell and formatting helpers shared by every page and module.</summary>
 public static class FileHelper
@@ -168,7 +168,7 @@ public static class FileHelper
                 if (excludeSystem && string.Equals(d.Name, systemRoot, StringComparison.OrdinalIgnoreCase)) continue;
                 var letter = d.Name.Length > 1 ? d.Name.TrimEnd('\\', '/') : d.Name;
                 list.Add(new DriveSnapshot(d.Name, letter, d.VolumeLabel,
-                    d.DriveType == DriveType.Removable ? "Amovible" : "Disque local", d.TotalSize, d.AvailableFreeSpace));
+                    d.DriveType == DriveType.Removable ? "Amovible" : "Disque local", d.TotalSize, d.AvailableFreeSpace, d.TotalFreeSpace));
             }
             catch { }
         }

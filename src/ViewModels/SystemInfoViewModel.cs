@@ -103,7 +103,7 @@ public class SystemInfoViewModel : ViewModelBase
             Disks.Clear();
             foreach (var d in snap.Drives)
             {
-                long used = d.TotalSize - d.FreeSpace;
+                long used = d.TotalSize - d.TotalFreeSpace;
                 double pct = d.TotalSize > 0 ? used * 100.0 / d.TotalSize : 0;
                 Disks.Add(new DiskVM
                 {
@@ -358,7 +358,7 @@ public static class Machine
     }
 
     private static long Kb(string line)
-        => long.Parse(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
+        => long.Parse(line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
 
     private static List<ProcInfo> WindowsTop(int count)
     {
