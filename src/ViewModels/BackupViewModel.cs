@@ -140,6 +140,7 @@ public class BackupViewModel : ViewModelBase
 
     public void OpenSystemRestore()
     {
+        if (!FileHelper.IsWindows) { Status = "L'assistant de restauration système nécessite Windows."; return; }
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rstrui.exe") { UseShellExecute = true }); } catch { }
         Status = "Assistant de restauration système ouvert.";
     }

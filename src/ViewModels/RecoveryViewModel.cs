@@ -192,6 +192,7 @@ namespace LCleanerGUI.ViewModels
         // ================= Corbeille =================
         public async Task LoadTrashAsync()
         {
+            if (!FileHelper.IsWindows) { TrashStatus = "La lecture de la corbeille nécessite Windows."; return; }
             TrashLoading = true;
             TrashStatus = "Analyse de la corbeille…";
             var items = await Task.Run(ReadRecycleBin);

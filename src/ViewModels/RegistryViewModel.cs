@@ -69,6 +69,7 @@ namespace LCleanerGUI.ViewModels
 
         public async Task ScanAsync()
         {
+            if (!FileHelper.IsWindows) { StatusText = "L'analyse du registre nécessite Windows."; return; }
             IsScanning = true;
             Issues.Clear();
             StatusText = "Analyse du registre...";
@@ -100,10 +101,6 @@ namespace LCleanerGUI.ViewModels
         private List<RegistryIssueVM> ScanRegistry()
         {
             var list = new List<RegistryIssueVM>();
-            // On other platforms the scan returns an empty list, which the page reports as a
-            // healthy registry.
-            if (!FileHelper.IsWindows) return list;
-
             try
             {
                 // The three scans share one catch, so an exception in one skips the scans after it
@@ -129,23 +126,13 @@ namespace LCleanerGUI.ViewModels
                 // Empty or null values cannot name an executable, so they are not reported.
                 if (string.IsNullOrEmpty(value)) continue;
                 
-                // Extract exe path
-                var exePath = value.Trim().TrimStart('"');
-                // For quoted paths: "C:\...\app.exe" --args
-                var quoteEnd = exePath.IndexOf('"');
-                // A quote found at index 0 would mean an empty path, so only a closing quote past
-                // the first character cuts the path; an unquoted value is cut at its first space
-                // instead, so a path like C:\Program Files\app.exe becomes C:\Program.
-                if (quoteEnd > 0) exePath = exePath.Substring(0, quoteEnd);
-                else
-                {
-                    int space = exePath.IndexOf(' ');
-                    if (space > 0) exePath = exePath.Substring(0, space);
-                }
+                // Extract exe path, found as the startup page finds it (a bare name is looked up
+                // where Windows would look).
+                var exePath = StartupViewModel.SplitCommand(value).Exe;
 
-                // Only values whose extracted path does not exist as a file are reported, with
-                // Medium severity, and fixed by deleting the named value.
-                if (!string.IsNullOrEmpty(exePath) && !File.Exists(exePath))
+                // Only values whose program is not found are reported, with Medium severity, and
+                // fixed by deleting the named value.
+                if (!string.IsNullOrEmpty(exePath) && StartupViewModel.ExecutableOf(value) == null)
                 {
                     list.Add(new RegistryIssueVM
                     {
@@ -172,15 +159,8 @@ namespace LCleanerGUI.ViewModels
                     if (string.IsNullOrEmpty(value)) continue;
             
                     // Same path extraction as for HKCU, applied to the machine-wide Run key.
-                    var exePath = value.Trim().TrimStart('"');
-                    var quoteEnd2 = exePath.IndexOf('"');
-                    if (quoteEnd2 > 0) exePath = exePath.Substring(0, quoteEnd2);
-                    else
-                    {
-                        int space = exePath.IndexOf(' ');
-                        if (space > 0) exePath = exePath.Substring(0, space);
-                    }
-                    if (!string.IsNullOrEmpty(exePath) && !File.Exists(exePath))
+                    var exePath = StartupViewModel.SplitCommand(value).Exe;
+                    if (!string.IsNullOrEmpty(exePath) && StartupViewModel.ExecutableOf(value) == null)
                     {
                         list.Add(new RegistryIssueVM
                         {

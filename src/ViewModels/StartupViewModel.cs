@@ -264,7 +264,7 @@ public class StartupViewModel : ViewModelBase
     /// The full path of the program a command line starts, or null: a bare name ("rundll32.exe")
     /// is looked up in the system folder, the Windows folder and PATH, as Windows would.
     /// </summary>
-    static string? ExecutableOf(string command)
+    internal static string? ExecutableOf(string command)
     {
         var exe = SplitCommand(command).Exe;
         if (exe.Length == 0) return null;

@@ -1,9 +1,14 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using LCleanerGUI.ViewModels;
+using LCleanerGUI.Views;
 
 namespace LCleanerGUI.Tests;
 
-/// <summary>Updater, Uninstall and Startup pages: the winget table, the program list's rules, and their off-Windows state.</summary>
+/// <summary>Updater, Uninstall, Startup and Repair pages: the winget table, the program list's rules, their off-Windows state, and Repair's refusal.</summary>
 public class WindowsPagesTests
 {
     [Fact]
@@ -117,5 +122,21 @@ public class WindowsPagesTests
         Assert.False(updater.Empty);
         Assert.True(updater.CanAct);
         Assert.Contains("nécessite Windows", updater.Status);
+    }
+
+    [AvaloniaFact]
+    public void Repair_FormatUnticked_RefusalStaysShown()
+    {
+        var view = new RepairView { DataContext = new RepairViewModel() };
+        var w = new Window { Width = 1180, Height = 760, Content = view };
+        w.Show();
+        Dispatcher.UIThread.RunJobs();
+        view.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Formater le support")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        var refusal = view.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text?.StartsWith("Coche la case") == true);
+        Assert.True(refusal.IsEffectivelyVisible);
+        w.Close();
     }
 }
