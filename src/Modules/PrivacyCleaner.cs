@@ -197,14 +197,10 @@ public class PrivacyCleaner : ICleanModule
                 }
                 else if (item.Type == CleanItemType.File)
                 {
-                    // The size is read before overwriting, because the write can grow an empty
-                    // file to 4,096 bytes.
-                    var origSize = FileHelper.GetFileSize(item.Path);
-                    // Only the first block is zeroed: the buffer is min(size, 4096) bytes, so a
-                    // 10,000-byte history gets its first 4,096 bytes overwritten and the rest is
-                    // left to deletion. An empty file still receives 4,096 zero bytes. Any open or
-                    // write failure is ignored and deletion still runs.
-                    try { using var fs = new FileStream(item.Path, FileMode.Open, FileAccess.Write); var buf = new byte[Math.Min(origSize > 0 ? origSize : 4096, 4096)]; fs.Write(buf, 0, buf.Length); } catch { }
+                    // The whole length is zeroed in 4 KiB blocks and flushed to disk before
+                    // deletion, so the text does not stay in the freed blocks. Any open or write
+                    // failure is ignored and deletion still runs.
+                    try { using var fs = new FileStream(item.Path, FileMode.Open, FileAccess.Write); var buf = new byte[4096]; for (long left = fs.Length; left > 0; left -= buf.Length) fs.Write(buf, 0, (int)Math.Min(left, buf.Length)); fs.Flush(true); } catch { }
                     var r = FileHelper.DeleteMeasured(item.Path);
                     if (r.Count > 0) { freed += r.Freed; count++; }
                 }

@@ -87,10 +87,10 @@ public class CleanerViewModel : ViewModelBase
         // The index is read when the scan starts; CleanAsync reads it again, so switching modules
         // in between would clean a result with another module.
         var module = _modules[_selectedModuleIndex];
-        var progress = new Progress<string>(msg =>
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => StatusText = msg));
+        var progress = new Progress<string>(msg => StatusText = msg);
 
-        // The scan runs on the thread pool, and progress messages are sent back to the UI thread.
+        // The scan runs on the thread pool; the Progress, made on the UI thread, posts each
+        // message back to it ahead of the summary below, which stays the last line shown.
         _lastResult = await Task.Run(() => module.ScanAsync(progress));
 
         await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>

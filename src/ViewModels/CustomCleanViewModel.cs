@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using LCleanerGUI.Core;
 
@@ -483,7 +485,9 @@ public class CustomCleanViewModel : ViewModelBase
             // win_temp, or Firefox keys repeated per profile, advance it once per call.
             int pct = (int)((double)(++stepIdx) / totalSteps * 95);
             reportProgress?.Invoke("Analyse : " + desc, pct);
-            if (!Directory.Exists(path)) return;
+            // A relative path comes from an empty base, such as the Windows folder off Windows: it
+            // names nothing, not a folder under the working directory.
+            if (!Path.IsPathRooted(path) || !Directory.Exists(path)) return;
             long size = 0; int count = 0;
             try
             {
@@ -551,7 +555,7 @@ public class CustomCleanViewModel : ViewModelBase
         long freed = 0;
         int cleaned = 0, files = 0, done = 0;
 
-        await Task.Run(() =>
+        await Task.Run(async () =>
         {
             foreach (var item in toClean)
             {
@@ -572,8 +576,10 @@ public class CustomCleanViewModel : ViewModelBase
                     CleanProgressLabel   = label;
                 });
 
-                // Pseudo-chemins : ne pas les traiter comme de vrais fichiers.
-                if (path is "__clipboard__" or "__evtlogs__") continue;
+                // Pseudo-paths hold no files: the main window's clipboard is emptied, and on Windows
+                // every event log is cleared with wevtutil cl.
+                if (path == "__clipboard__") { await Dispatcher.UIThread.InvokeAsync(() => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Clipboard?.ClearAsync() ?? Task.CompletedTask); continue; }
+                if (path == "__evtlogs__") { FileHelper.RunPS("wevtutil el | ForEach-Object { wevtutil cl $_ }", 120000); continue; }
                 // A path starting with '…' is a shortened display string, not a real location, so
                 // it is never passed to deletion. This only happens when ActualPath was empty and
                 // the code fell back to Path.

@@ -127,6 +127,10 @@ public class DriveWiperViewModel : ViewModelBase
                 for (int pass = 1; pass <= passes; pass++)
                 {
                     await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"Passe {pass}/{passes} sur {drive.Name}...");
+                    // The previous pass's files are deleted first, so this pass writes the same
+                    // free space again with its own byte.
+                    foreach (var f in createdFiles) try { File.Delete(f); } catch { }
+                    createdFiles.Clear();
 
                     // Patterns for passes 1–6 are fixed; only pass 7 reaches the computed default,
                     // 7 * 0x25 = 0x103, which the byte cast truncates to 0x03.
@@ -147,7 +151,7 @@ public class DriveWiperViewModel : ViewModelBase
                     Array.Fill(buffer, fillByte);
 
                     // Keeps 50 MiB unwritten so the volume is never filled completely; each pass
-                    // re-reads free space, so files from earlier passes already count against it.
+                    // re-reads free space once the previous pass's files are gone.
                     long available = new DriveInfo(drive.Name).AvailableFreeSpace - 50L * 1024 * 1024;
                     if (available <= 0) available = 0;
 
@@ -173,6 +177,8 @@ public class DriveWiperViewModel : ViewModelBase
                                 fs.Write(buffer, 0, toWrite);
                                 written += toWrite;
                             }
+                            // Flushed to disk, so the bytes are written before the file is deleted.
+                            fs.Flush(true);
                             totalWritten += written;
                             available -= written;
 
@@ -194,8 +200,8 @@ public class DriveWiperViewModel : ViewModelBase
                 }
 
                 await Dispatcher.UIThread.InvokeAsync(() => StatusText = "Suppression des fichiers temporaires...");
-                // Temp files from every pass stay on disk until this point, then the whole
-                // directory is removed at once.
+                // The last pass's files stay on disk until this point, then the whole directory
+                // is removed at once.
                 Directory.Delete(tempDir, true);
 
                 await Dispatcher.UIThread.InvokeAsync(() =>

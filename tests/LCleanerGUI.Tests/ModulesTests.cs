@@ -1,5 +1,7 @@
+using Avalonia.Headless.XUnit;
 using LCleanerGUI.Core;
 using LCleanerGUI.Modules;
+using LCleanerGUI.ViewModels;
 
 namespace LCleanerGUI.Tests;
 
@@ -136,5 +138,26 @@ public class ModulesTests
         Assert.Equal(ScheduleStore.MaxRuns, runs.Count);
         Assert.Equal($"r{ScheduleStore.MaxRuns + 4}", runs[0].Name);
         Assert.Equal("r5", runs[^1].Name);
+    }
+
+    [AvaloniaFact]
+    public async Task Custom_clean_windows_folder_rows_find_nothing_off_windows_even_beside_a_Logs_folder()
+    {
+        using var t = new TempHome();
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = t.Root;
+        try
+        {
+            var files = new[] { "Logs", "Minidump", "SoftwareDistribution/Download", "Prefetch" }.Select(d => Path.Combine(t.Root, d, "f.log")).ToList();
+            foreach (var f in files) { Directory.CreateDirectory(Path.GetDirectoryName(f)!); File.WriteAllBytes(f, new byte[10]); }
+            var vm = new CustomCleanViewModel();
+            foreach (var i in vm.ActiveCategories.SelectMany(c => c.Items)) i.IsChecked = true;
+
+            await vm.ScanAsync();
+            Assert.DoesNotContain(vm.FoundFiles, f => f.Description is "Système — Journaux Windows" or "Système — Dumps mémoire (Minidumps)" or "Système — Cache Windows Update" or "Système — Prefetch");
+            await vm.CleanAsync();
+            Assert.All(files, f => Assert.True(File.Exists(f)));
+        }
+        finally { Environment.CurrentDirectory = cwd; }
     }
 }

@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using LCleanerGUI.Core;
 using LCleanerGUI.ViewModels;
 
@@ -31,5 +32,28 @@ public class PrivacyTests
         Assert.False(File.Exists(history) || File.Exists(trashed) || File.Exists(info));
         Assert.Empty(vm.Items);
         Assert.Equal($"✓ 2 éléments supprimés — {FileHelper.FormatSize(350)} libérés", vm.Status);
+    }
+
+    [AvaloniaFact]
+    public async Task Scan_ends_on_its_summary_and_clean_zeroes_the_whole_history_before_deleting_it()
+    {
+        using var t = new TempHome();
+        var text = string.Concat(Enumerable.Range(0, 800).Select(i => $"secret {i}\n"));
+        var history = Path.Combine(t.Home, ".bash_history");
+        File.WriteAllText(history, text);
+        // A handle kept open still reads the file's blocks once the history is deleted.
+        using var kept = new FileStream(history, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        var vm = new PrivacyViewModel();
+
+        await vm.ScanAsync();
+        // Progress messages still queued must not overwrite the summary.
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal($"1 éléments trouvés — {FileHelper.FormatSize(text.Length)}", vm.Status);
+
+        await vm.CleanAsync();
+        var bytes = new byte[kept.Length];
+        kept.ReadExactly(bytes);
+        Assert.False(File.Exists(history));
+        Assert.True(text.Length > 4096 && bytes.Length == text.Length && bytes.All(b => b == 0));
     }
 }
