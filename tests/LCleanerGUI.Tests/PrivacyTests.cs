@@ -8,10 +8,14 @@ namespace LCleanerGUI.Tests;
 public class PrivacyTests
 {
     [AvaloniaFact]
-    public async Task Scan_lists_history_and_trash_and_clean_removes_them()
+    public async Task Scan_lists_history_and_trash_and_clean_zeroes_the_history_and_removes_them()
     {
         using var t = new TempHome();
-        var history = t.File(".bash_history", 100);
+        var text = string.Concat(Enumerable.Range(0, 800).Select(i => $"secret {i}\n"));
+        var history = Path.Combine(t.Home, ".bash_history");
+        File.WriteAllText(history, text);
+        // A handle kept open still reads the history's blocks once it is deleted.
+        using var kept = new FileStream(history, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         var trashed = t.File(".local/share/Trash/files/old.txt", 200);
         var info = t.File(".local/share/Trash/info/old.txt.trashinfo", 50);
         var vm = new PrivacyViewModel();
@@ -19,9 +23,10 @@ public class PrivacyTests
         vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
 
         await vm.ScanAsync();
-        Assert.Equal(["Corbeille", "Historique Bash"], vm.Items.Select(i => i.Description));
-        Assert.Equal(FileHelper.FormatSize(300), vm.TotalSizeText);
-        Assert.Equal($"2 éléments trouvés — {FileHelper.FormatSize(300)}", vm.Status);
+        Dispatcher.UIThread.RunJobs(); // progress still queued must not overwrite the summary
+        Assert.Equal(["Historique Bash", "Corbeille"], vm.Items.Select(i => i.Description));
+        Assert.Equal(FileHelper.FormatSize(text.Length + 200), vm.TotalSizeText);
+        Assert.Equal($"2 éléments trouvés — {FileHelper.FormatSize(text.Length + 200)}", vm.Status);
         // The view binds these names, not the base ones: they must be raised.
         Assert.Contains(nameof(vm.IsBusy), raised);
         Assert.Contains(nameof(vm.TotalSizeText), raised);
@@ -31,29 +36,10 @@ public class PrivacyTests
         await vm.CleanAsync();
         Assert.False(File.Exists(history) || File.Exists(trashed) || File.Exists(info));
         Assert.Empty(vm.Items);
-        Assert.Equal($"✓ 2 éléments supprimés — {FileHelper.FormatSize(350)} libérés", vm.Status);
-    }
-
-    [AvaloniaFact]
-    public async Task Scan_ends_on_its_summary_and_clean_zeroes_the_whole_history_before_deleting_it()
-    {
-        using var t = new TempHome();
-        var text = string.Concat(Enumerable.Range(0, 800).Select(i => $"secret {i}\n"));
-        var history = Path.Combine(t.Home, ".bash_history");
-        File.WriteAllText(history, text);
-        // A handle kept open still reads the file's blocks once the history is deleted.
-        using var kept = new FileStream(history, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        var vm = new PrivacyViewModel();
-
-        await vm.ScanAsync();
-        // Progress messages still queued must not overwrite the summary.
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal($"1 éléments trouvés — {FileHelper.FormatSize(text.Length)}", vm.Status);
-
-        await vm.CleanAsync();
+        // The whole text was overwritten with zeros before the history was deleted.
         var bytes = new byte[kept.Length];
         kept.ReadExactly(bytes);
-        Assert.False(File.Exists(history));
         Assert.True(text.Length > 4096 && bytes.Length == text.Length && bytes.All(b => b == 0));
+        Assert.Equal($"✓ 2 éléments supprimés — {FileHelper.FormatSize(text.Length + 250)} libérés", vm.Status);
     }
 }
