@@ -43,7 +43,7 @@ public static class SmartImager
         long clusterSize = (long)spc * bps;
         if (clusterSize <= 0) throw new IOException("Taille de cluster invalide.");
         // Size covered by the bitmap, e.g. 1,000,000 clusters × 4096 = 4,096,000,000 bytes.
-        // RestoreImage uses it only as the progress total.
+        // RestoreImage does not use it.
         long volBytes = (long)total * clusterSize;
 
         using var vol = new FileStream(@"\\.\" + l + ":", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -72,8 +72,9 @@ public static class SmartImager
                 outBuf, (uint)outBuf.Length, out _, 0);
             int err = Marshal.GetLastWin32Error();
             // ERROR_MORE_DATA means the buffer is full and more bits remain. Any other failure
-            // stops the scan, but a pending run is still written below.
-            if (!ok && err != ERROR_MORE_DATA) break;
+            // fails the image, which would otherwise restore incompletely.
+            if (!ok && err != ERROR_MORE_DATA)
+                throw new IOException("Bitmap du volume illisible (erreur " + err + ").");
 
             long startLcn = BitConverter.ToInt64(outBuf, 0);
             long bits = BitConverter.ToInt64(outBuf, 8);
@@ -144,9 +145,9 @@ public static class SmartImager
         img.ReadExactly(magic, 0, 8);
         for (int i = 0; i < 8; i++) if (magic[i] != Magic[i]) throw new IOException("Image .limg invalide.");
         long clusterSize = ReadI64(img);
-        // Read only to move past it.
+        // Read only to move past them.
         ReadI64(img); // total clusters
-        long totalBytes = ReadI64(img);
+        ReadI64(img); // total bytes
 
         using var vol = new FileStream(@"\\.\" + l + ":", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
         // Bloquer le volume pour écriture brute
@@ -177,9 +178,9 @@ public static class SmartImager
                     vol.Write(data, 0, chunk);
                     rest -= chunk;
                     written += chunk;
-                    // written counts only saved clusters, while the total is the whole volume size
-                    // from the header.
-                    progress?.Invoke(written, totalBytes);
+                    // Only the saved clusters are written, so progress is the share of the image
+                    // read.
+                    progress?.Invoke(img.Position, img.Length);
                 }
             }
             vol.Flush();

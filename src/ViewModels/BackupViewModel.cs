@@ -141,7 +141,8 @@ public class BackupViewModel : ViewModelBase
     public void OpenSystemRestore()
     {
         if (!FileHelper.IsWindows) { Status = "L'assistant de restauration système nécessite Windows."; return; }
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rstrui.exe") { UseShellExecute = true }); } catch { }
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rstrui.exe") { UseShellExecute = true }); }
+        catch { Status = "Impossible d'ouvrir l'assistant de restauration système."; return; }
         Status = "Assistant de restauration système ouvert.";
     }
 
@@ -149,8 +150,11 @@ public class BackupViewModel : ViewModelBase
     {
         if (Busy || string.IsNullOrEmpty(source) || !Directory.Exists(source)) return;
         Busy = true;
-        // Minute resolution: two backups of the same folder within one minute get the same name.
-        var name = $"{new DirectoryInfo(source).Name}_{DateTime.Now:yyyy-MM-dd_HHmm}.zip";
+        // Minute resolution: a second backup of the same folder within one minute takes the next
+        // free number instead of the same name.
+        var stem = $"{new DirectoryInfo(source).Name}_{DateTime.Now:yyyy-MM-dd_HHmm}";
+        var name = stem + ".zip";
+        for (int n = 2; File.Exists(Path.Combine(BackupDir, name)); n++) name = $"{stem}_{n}.zip";
         Status = $"Sauvegarde de « {new DirectoryInfo(source).Name} » en cours…";
         var ok = await Task.Run(() =>
         {

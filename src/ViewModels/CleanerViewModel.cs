@@ -64,6 +64,7 @@ public class CleanerViewModel : ViewModelBase
     public bool CanClean => !IsScanning && !IsCleaning && Items.Count > 0 && _totalSelected > 0;
 
     private ScanResult? _lastResult;
+    private ICleanModule? _lastModule;
 
     public CleanerViewModel()
     {
@@ -84,14 +85,15 @@ public class CleanerViewModel : ViewModelBase
         TotalSelected = 0;
         StatusText = "Analyse en cours...";
 
-        // The index is read when the scan starts; CleanAsync reads it again, so switching modules
-        // in between would clean a result with another module.
+        // The index is read when the scan starts; CleanAsync hands the result back to this module,
+        // even if another one is chosen in between.
         var module = _modules[_selectedModuleIndex];
         var progress = new Progress<string>(msg => StatusText = msg);
 
         // The scan runs on the thread pool; the Progress, made on the UI thread, posts each
         // message back to it ahead of the summary below, which stays the last line shown.
         _lastResult = await Task.Run(() => module.ScanAsync(progress));
+        _lastModule = module;
 
         await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
         {
@@ -111,6 +113,10 @@ public class CleanerViewModel : ViewModelBase
                     SizeText = FileHelper.FormatSize(total),
                     Path = count == 1 ? group.First().Path : $"{count} éléments"
                 });
+                // A row stands for its whole group, so a tick moves the group's size in or out of
+                // the selected total.
+                var row = Items[^1];
+                row.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CleanItemVM.Selected)) TotalSelected += row.Selected ? total : -total; };
             }
 
             // The selected total starts as the whole result, since every row starts with Selected
@@ -132,7 +138,10 @@ public class CleanerViewModel : ViewModelBase
         IsCleaning = true;
         StatusText = "Nettoyage en cours...";
 
-        var module = _modules[_selectedModuleIndex];
+        var module = _lastModule!;
+        // Each row stands for every item of its description, so an unticked row leaves them out.
+        var unticked = Items.Where(r => !r.Selected).Select(r => r.Description).ToHashSet();
+        foreach (var item in _lastResult.Items) if (unticked.Contains(item.Description)) item.Selected = false;
         var progress = new Progress<string>(msg =>
             Avalonia.Threading.Dispatcher.UIThread.Post(() => StatusText = msg));
 

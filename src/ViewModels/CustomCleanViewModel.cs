@@ -360,10 +360,10 @@ public class CustomCleanViewModel : ViewModelBase
             {
                 long size = 0; int count = 0;
                 // Only *.db files directly inside the Explorer folder are counted (non-recursive).
-                // Other files there are not part of this entry.
+                // Other files there are not part of this entry, so its path names the pattern.
                 try { foreach (var f in FileHelper.SafeFiles(expl, false, "*.db")) { try { size += new FileInfo(f).Length; count++; } catch { } } } catch { }
                 if (count > 0)
-                    list.Add(new FoundFileVM { Category="Windows", CategoryIcon="📁", Description="Explorateur — Cache miniatures", Path=expl, ActualPath=expl, Size=size, SizeText=FileHelper.FormatSize(size), FileCount=count, FileCountText=$"{count} fich." });
+                    list.Add(new FoundFileVM { Category="Windows", CategoryIcon="📁", Description="Explorateur — Cache miniatures", Path=expl, ActualPath=Path.Combine(expl, "*.db"), Size=size, SizeText=FileHelper.FormatSize(size), FileCount=count, FileCountText=$"{count} fich." });
             }
         }
         Collect(Path.Combine([roamApp, "Microsoft", "Windows", "Recent", "AutomaticDestinations"]), "Windows","📁","Explorateur — Jump Lists auto", "win_jumplists");
@@ -482,8 +482,9 @@ public class CustomCleanViewModel : ViewModelBase
             if (!keys.Contains(key)) return;
             // The step counter advances before the folder existence check, so missing folders
             // still move the progress bar. Keys handled by several Collect calls, such as
-            // win_temp, or Firefox keys repeated per profile, advance it once per call.
-            int pct = (int)((double)(++stepIdx) / totalSteps * 95);
+            // win_temp, or Firefox keys repeated per profile, advance it once per call; the step
+            // shown stops at the key count, so the percentage stays below 95.
+            int pct = (int)((double)Math.Min(++stepIdx, totalSteps - 1) / totalSteps * 95);
             reportProgress?.Invoke("Analyse : " + desc, pct);
             // A relative path comes from an empty base, such as the Windows folder off Windows: it
             // names nothing, not a folder under the working directory.
@@ -585,7 +586,10 @@ public class CustomCleanViewModel : ViewModelBase
                 // the code fell back to Path.
                 if (string.IsNullOrEmpty(path) || path.StartsWith('…')) continue;
 
-                var report = FileHelper.DeleteMeasured(path);
+                // A "*.db" path names only the files of that pattern directly in its folder.
+                var report = Path.GetFileName(path) != "*.db" ? FileHelper.DeleteMeasured(path)
+                    : FileHelper.SafeFiles(Path.GetDirectoryName(path)!, false, "*.db").Select(FileHelper.DeleteMeasured)
+                        .Aggregate(new DeleteReport(), (a, r) => new DeleteReport(a.Count + r.Count, a.Freed + r.Freed));
                 // Only entries that actually deleted at least one file count as cleaned
                 // categories. Freed space comes from the deletion report, not from the scan size.
                 if (report.Count > 0)

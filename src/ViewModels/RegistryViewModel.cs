@@ -89,7 +89,7 @@ namespace LCleanerGUI.ViewModels
                 }
                 StatusText = Issues.Count > 0
                     ? $"{Issues.Count} problèmes détectés"
-                    : "Registre en bonne santé ✓";
+                    : _scanFailed ? "Analyse incomplète : une partie du registre n'a pas pu être lue." : "Registre en bonne santé ✓";
                 // CanFix depends on Issues and their Selected flags, which the IsScanning setter
                 // does not cover, so it is raised explicitly after the list changes.
                 OnPropertyChanged(nameof(CanFix));
@@ -98,18 +98,18 @@ namespace LCleanerGUI.ViewModels
             IsScanning = false;
         }
 
+        /// <summary>Set when one of the last scans threw, so an empty list is not called healthy.</summary>
+        private bool _scanFailed;
+
         private List<RegistryIssueVM> ScanRegistry()
         {
             var list = new List<RegistryIssueVM>();
-            try
-            {
-                // The three scans share one catch, so an exception in one skips the scans after it
-                // while keeping what is already listed.
-                ScanRunKeys(list);
-                ScanUninstallKeys(list);
-                ScanFileAssociations(list);
-            }
-            catch { }
+            _scanFailed = false;
+            // Each scan has its own catch, so an exception in one keeps what is already listed
+            // and still runs the scans after it.
+            try { ScanRunKeys(list); } catch { _scanFailed = true; }
+            try { ScanUninstallKeys(list); } catch { _scanFailed = true; }
+            try { ScanFileAssociations(list); } catch { _scanFailed = true; }
             return list;
         }
 
@@ -117,7 +117,7 @@ namespace LCleanerGUI.ViewModels
         {
             // HKCU Run keys
             using var cuKey = Registry.CurrentUser;
-            var runKey = cuKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
+            using var runKey = cuKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
             if (runKey == null) return;
 
             foreach (var name in runKey.GetValueNames())
@@ -150,7 +150,7 @@ namespace LCleanerGUI.ViewModels
 
             // HKLM Run key
             using var hklm = Registry.LocalMachine;
-            var runKeyLM = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
+            using var runKeyLM = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
             if (runKeyLM != null)
             {
                 foreach (var name in runKeyLM.GetValueNames())
@@ -191,12 +191,12 @@ namespace LCleanerGUI.ViewModels
             {
                 // Both the native and the 32-bit WOW6432Node uninstall lists are read from the
                 // same hive.
-                var key = lmKey.OpenSubKey(path);
+                using var key = lmKey.OpenSubKey(path);
                 if (key == null) continue;
 
                 foreach (var subName in key.GetSubKeyNames())
                 {
-                    var subKey = key.OpenSubKey(subName);
+                    using var subKey = key.OpenSubKey(subName);
                     if (subKey == null) continue;
 
                     var displayName = subKey.GetValue("DisplayName")?.ToString();
@@ -271,6 +271,7 @@ namespace LCleanerGUI.ViewModels
             IsFixing = true;
             StatusText = "Correction en cours...";
             int fixed_count = 0;
+            var failed = new List<RegistryIssueVM>();
 
             // The selection is copied on the UI thread before Task.Run, so the background loop
             // never enumerates the observable collection.
@@ -287,15 +288,15 @@ namespace LCleanerGUI.ViewModels
                         // after the await, so it needs no locking.
                         fixed_count++;
                     }
-                    catch { }
+                    catch { failed.Add(issue); }
                 }
             });
 
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                // Every selected issue leaves the list, including ones whose FixIssue threw, so
-                // failed entries only reappear after a new scan.
-                foreach (var issue in toFix) Issues.Remove(issue);
+                // Issues whose FixIssue threw, such as an HKLM key without administrator rights,
+                // stay listed; the others leave the list.
+                foreach (var issue in toFix.Except(failed)) Issues.Remove(issue);
                 // This counts calls that did not throw; a missing key or value still counts,
                 // because DeleteValue and DeleteSubKeyTree are called with throwOnMissing set to
                 // false.

@@ -86,6 +86,9 @@ public class BindingTests
         Assert.Contains(texts, tb => tb.FontSize == 38 && tb.Text == "75");
         Assert.Contains(texts, tb => tb.FontSize == 13 && tb.Text == "Correct");
         Assert.Equal(100, Find<ProgressBar>(view).Single().Value);
+        // No scan starts while a clean runs.
+        vm.IsCleaning = true;
+        Assert.False(Find<Button>(view).Single(b => b.Content as string == "Analyser maintenant").IsEnabled);
         w.Close();
     }
 

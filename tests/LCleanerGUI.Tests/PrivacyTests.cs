@@ -42,4 +42,25 @@ public class PrivacyTests
         Assert.True(text.Length > 4096 && bytes.Length == text.Length && bytes.All(b => b == 0));
         Assert.Equal($"✓ 2 éléments supprimés — {FileHelper.FormatSize(text.Length + 250)} libérés", vm.Status);
     }
+
+    [AvaloniaFact]
+    public async Task Unticked_row_is_left_out_of_the_total_and_the_clean_which_stays_with_the_scanning_module()
+    {
+        using var t = new TempHome();
+        var history = Path.Combine(t.Home, ".bash_history");
+        File.WriteAllText(history, "secret\n");
+        using var kept = new FileStream(history, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        var trashed = t.File(".local/share/Trash/files/old.txt", 200);
+        var vm = new PrivacyViewModel();
+        await vm.ScanAsync();
+
+        vm.Items.Single(i => i.Description == "Corbeille").Selected = false;
+        Assert.Equal(FileHelper.FormatSize(7), vm.TotalSizeText);
+        // Choosing another module after the scan does not hand it this result.
+        vm.SelectedModuleIndex = 0;
+        await vm.CleanAsync();
+        Assert.True(File.Exists(trashed));
+        Assert.False(File.Exists(history));
+        Assert.Equal(new byte[7], new BinaryReader(kept).ReadBytes(7));
+    }
 }
