@@ -258,7 +258,7 @@ namespace LCleanerGUI.ViewModels
             TrashLoading = true;
             // Each item is attempted on its own, so one failure does not stop the rest. Only items
             // where a matching verb was actually invoked are counted.
-            var ok = await Task.Run(() =>
+            var restored = await Task.Run(() =>
             {
                 int done = 0;
                 foreach (var it in sel)
@@ -289,7 +289,7 @@ namespace LCleanerGUI.ViewModels
             // The bin is reloaded so restored items disappear. The summary is written afterwards
             // so it replaces the status set by the reload.
             await LoadTrashAsync();
-            TrashStatus = $"✓ {ok} fichier(s) restauré(s) à leur emplacement d'origine.";
+            TrashStatus = $"✓ {restored} fichier(s) restauré(s) à leur emplacement d'origine.";
             TrashLoading = false;
         }
 

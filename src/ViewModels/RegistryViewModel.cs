@@ -270,7 +270,7 @@ namespace LCleanerGUI.ViewModels
         {
             IsFixing = true;
             StatusText = "Correction en cours...";
-            int fixed_count = 0;
+            int fixedCount = 0;
             var failed = new List<RegistryIssueVM>();
 
             // The selection is copied on the UI thread before Task.Run, so the background loop
@@ -286,7 +286,7 @@ namespace LCleanerGUI.ViewModels
                         FixIssue(issue);
                         // The counter is only touched by this single background loop and read
                         // after the await, so it needs no locking.
-                        fixed_count++;
+                        fixedCount++;
                     }
                     catch { failed.Add(issue); }
                 }
@@ -300,7 +300,7 @@ namespace LCleanerGUI.ViewModels
                 // This counts calls that did not throw; a missing key or value still counts,
                 // because DeleteValue and DeleteSubKeyTree are called with throwOnMissing set to
                 // false.
-                StatusText = $"✓ {fixed_count} problèmes corrigés";
+                StatusText = $"✓ {fixedCount} problèmes corrigés";
                 OnPropertyChanged(nameof(CanFix));
             });
 
