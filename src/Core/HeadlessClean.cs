@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using LCleanerGUI.Modules;
 
 namespace LCleanerGUI.Core;
@@ -20,7 +19,6 @@ public static class HeadlessClean
         CleanScope scope = sched?.Scope
             ?? (CleanScope.System | CleanScope.Browsers | CleanScope.Packages);
 
-        var sw = Stopwatch.StartNew();
         long freed = 0;
         int itemsTotal = 0;
 
@@ -37,12 +35,11 @@ public static class HeadlessClean
             }
             catch { }
         }
-        sw.Stop();
 
         // A run is logged even when every module failed, with zero totals.
         ScheduleStore.AppendRun(new CleanRun
         {
-            At = System.DateTime.Now,
+            At = DateTime.Now,
             Profile = profileId ?? "",
             Name = sched?.Name ?? (manual ? "Nettoyage manuel" : "Nettoyage automatique"),
             Items = itemsTotal,

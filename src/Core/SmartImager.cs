@@ -44,7 +44,7 @@ public static class SmartImager
         if (clusterSize <= 0) throw new IOException("Taille de cluster invalide.");
         // Size covered by the bitmap, e.g. 1,000,000 clusters × 4096 = 4,096,000,000 bytes.
         // RestoreImage does not use it.
-        long volBytes = (long)total * clusterSize;
+        long volBytes = total * clusterSize;
 
         using var vol = new FileStream(@"\\.\" + l + ":", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         using var img = new FileStream(destFile, FileMode.Create, FileAccess.Write, FileShare.None);

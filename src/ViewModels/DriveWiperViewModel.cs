@@ -1,7 +1,6 @@
 using Avalonia.Threading;
 using LCleanerGUI.Core;
 using System.Collections.ObjectModel;
-using System.Security.Cryptography;
 
 namespace LCleanerGUI.ViewModels;
 
@@ -116,8 +115,6 @@ public class DriveWiperViewModel : ViewModelBase
             {
                 Directory.CreateDirectory(tempDir);
 
-                var dirInfo = new DriveInfo(drive.Name);
-                long freeBefore = dirInfo.AvailableFreeSpace;
                 long chunkSize = 64L * 1024 * 1024;
 
                 long totalWritten = 0;
@@ -145,9 +142,8 @@ public class DriveWiperViewModel : ViewModelBase
                         _ => (byte)(pass * 0x25),
                     };
 
-                    // Math.Min always picks 4096 here, so each file is written in 4 KiB blocks of
-                    // the pass's fill byte.
-                    byte[] buffer = new byte[Math.Min(chunkSize, 4096)];
+                    // Each file is written in 4 KiB blocks of the pass's fill byte.
+                    byte[] buffer = new byte[4096];
                     Array.Fill(buffer, fillByte);
 
                     // Keeps 50 MiB unwritten so the volume is never filled completely; each pass
@@ -185,11 +181,10 @@ public class DriveWiperViewModel : ViewModelBase
                             // Progress jumps per pass rather than per byte, e.g. pass 2 of 3 shows
                             // 66.7 % for its whole duration.
                             double pct = (pass / (double)passes) * 100;
-                            int capturedPass = pass;
                             await Dispatcher.UIThread.InvokeAsync(() =>
                             {
                                 Progress = pct;
-                                StatusText = $"Passe {capturedPass}/{passes} — {FileHelper.FormatSize(totalWritten)} effacés...";
+                                StatusText = $"Passe {pass}/{passes} — {FileHelper.FormatSize(totalWritten)} effacés...";
                             });
                         }
                         catch
