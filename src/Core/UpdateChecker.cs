@@ -47,7 +47,7 @@ public static class UpdateChecker
     static UpdateInfo Map(Velopack.UpdateInfo i) => new UpdateInfo { Version = i.TargetFullRelease.Version.ToString(), Notes = i.TargetFullRelease.NotesMarkdown ?? "" };
 
     /// <summary>Vérifie s'il y a une mise à jour (sans télécharger). Null si inexistante / pas installé via Velopack.</summary>
-    public static async System.Threading.Tasks.Task<UpdateInfo?> CheckAsync()
+    public static async Task<UpdateInfo?> CheckAsync()
     {
         // Every failure returns null, the same as when there is no update.
         try
@@ -60,7 +60,7 @@ public static class UpdateChecker
     }
 
     /// <summary>Vérifie + télécharge la mise à jour (progression 0-100).</summary>
-    public static async System.Threading.Tasks.Task<UpdateInfo?> CheckAndDownloadAsync(Action<int>? progress = null)
+    public static async Task<UpdateInfo?> CheckAndDownloadAsync(Action<int>? progress = null)
     {
         try
         {

@@ -1,14 +1,12 @@
-using LCleanerGUI.Core;
-
 namespace LCleanerGUI.Core;
 
 /// <summary>Lecture des disques physiques via Get-Disk.</summary>
 public static class WinDisks
 {
     /// <summary>Liste disques physiques : Number, Name, Size, Bus, Style.</summary>
-    public static System.Collections.Generic.List<PhysDisk> List()
+    public static List<PhysDisk> List()
     {
-        var res = new System.Collections.Generic.List<PhysDisk>();
+        var res = new List<PhysDisk>();
         // Off Windows, the list is always empty.
         if (!FileHelper.IsWindows) return res;
         var csv = FileHelper.RunPS("Get-Disk | Select-Object Number,FriendlyName,Size,BusType,PartitionStyle | ConvertTo-Csv -NoTypeInformation", 20000);
@@ -32,10 +30,10 @@ public static class WinDisks
         return res;
     }
 
-    static System.Collections.Generic.List<string> SplitCsv(string line)
+    static List<string> SplitCsv(string line)
     {
         // ConvertTo-Csv met des "" autour des valeurs
-        var res = new System.Collections.Generic.List<string>();
+        var res = new List<string>();
         bool q = false;
         var sb = new System.Text.StringBuilder();
         foreach (char c in line)

@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using LCleanerGUI.Core;
 
 namespace LCleanerGUI.ViewModels;
@@ -101,7 +102,7 @@ public class BackupViewModel : ViewModelBase
             return list;
         });
 
-        await global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+        await Dispatcher.UIThread.InvokeAsync(() =>
         {
             RestorePoints.Clear();
             // Sequence numbers are strings, so sorting by length first gives numeric order: "10"

@@ -263,7 +263,7 @@ public class CustomCleanViewModel : ViewModelBase
         List<FoundFileVM> results = await Task.Run(
             () => Deduplicate(ScanSelected(selectedKeys, (label, pct) =>
             {
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                Dispatcher.UIThread.Post(() =>
                 {
                     CurrentScanLabel = label;
                     ScanProgressPercent = pct;
@@ -571,7 +571,7 @@ public class CustomCleanViewModel : ViewModelBase
                 var label = item.Description.Length > 60
                     ? item.Description[..57] + "…"
                     : item.Description;
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                Dispatcher.UIThread.Post(() =>
                 {
                     CleanProgressPercent = pct;
                     CleanProgressLabel   = label;

@@ -145,7 +145,7 @@ public class DiskImageViewModel : ViewModelBase
     {
         if (Busy) return;
         // The image file must exist now, not just be named.
-        if (string.IsNullOrEmpty(RestoreSrc) || !System.IO.File.Exists(RestoreSrc))
+        if (string.IsNullOrEmpty(RestoreSrc) || !File.Exists(RestoreSrc))
         { Status = "Choisis une image à restaurer."; return; }
         if (TargetIndex < 0 || TargetIndex >= Volumes.Count) { Status = "Choisis le volume cible."; return; }
         if (!ConfirmOverwrite) { Status = "Coche la confirmation : la restauration EFFACE le volume cible."; return; }

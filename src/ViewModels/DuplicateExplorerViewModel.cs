@@ -1,7 +1,6 @@
 using Avalonia.Threading;
 using LCleanerGUI.Core;
 using System.Collections.ObjectModel;
-using System.Security.Cryptography;
 
 namespace LCleanerGUI.ViewModels;
 

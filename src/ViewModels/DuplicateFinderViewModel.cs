@@ -77,7 +77,7 @@ public class DuplicateFinderViewModel : ViewModelBase
     private List<DuplicateGroupVM> FindDuplicates(string path)
     {
         var result = new List<DuplicateGroupVM>();
-        if (!System.IO.Directory.Exists(path)) return result;
+        if (!Directory.Exists(path)) return result;
 
         // Collect files grouped by size > 1KB
         var sizeGroups = new Dictionary<long, List<string>>();
@@ -88,7 +88,7 @@ public class DuplicateFinderViewModel : ViewModelBase
             {
                 try
                 {
-                    var fi = new System.IO.FileInfo(f);
+                    var fi = new FileInfo(f);
                     // Files under 1 KiB are ignored, which bounds hashing to files worth
                     // reclaiming.
                     if (fi.Length < 1024) continue;
@@ -155,7 +155,7 @@ public class DuplicateFinderViewModel : ViewModelBase
     private static string ComputeMd5(string path)
     {
         using var md5 = System.Security.Cryptography.MD5.Create();
-        using var stream = System.IO.File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         return Convert.ToHexString(md5.ComputeHash(stream));
     }
 

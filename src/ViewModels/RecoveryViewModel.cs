@@ -155,7 +155,7 @@ namespace LCleanerGUI.ViewModels
         private static List<DriveOpt> BuildDriveList()
         {
             var list = new List<DriveOpt>();
-            foreach (var d in System.IO.DriveInfo.GetDrives())
+            foreach (var d in DriveInfo.GetDrives())
             {
                 try
                 {
@@ -176,7 +176,7 @@ namespace LCleanerGUI.ViewModels
                 catch { }
             }
             // Disques physiques entiers, même RAW
-            foreach (var p in LCleanerGUI.Core.WinDisks.List())
+            foreach (var p in WinDisks.List())
             {
                 var kind = p.IsUsb ? "USB" : p.Bus;
                 var raw = p.IsRaw ? ", RAW/non initialisé" : "";
@@ -337,7 +337,7 @@ namespace LCleanerGUI.ViewModels
                     {
                         var vm = new RecoveredFileVM
                         {
-                            Name = System.IO.Path.GetFileName(f.Path),
+                            Name = Path.GetFileName(f.Path),
                             TypeText = f.Ext.ToUpperInvariant(),
                             SizeText = FileHelper.FormatSize(f.Size),
                             Path = f.Path,
@@ -415,7 +415,7 @@ namespace LCleanerGUI.ViewModels
                 if (string.IsNullOrEmpty(DestFolder)) return;
                 // The folder is created first so Explorer opens it instead of failing on a path
                 // that does not exist yet.
-                System.IO.Directory.CreateDirectory(DestFolder);
+                Directory.CreateDirectory(DestFolder);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + DestFolder + "\"") { UseShellExecute = true });
             }
             catch { }

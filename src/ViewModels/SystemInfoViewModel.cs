@@ -207,7 +207,7 @@ public class SystemInfoViewModel : ViewModelBase
         var top = Machine.TopProcesses(ProcessCount);
         var first = top.Select(p => CpuTime(p.Pid)).ToList();
         var clock = Stopwatch.StartNew();
-        System.Threading.Thread.Sleep(500);
+        Thread.Sleep(500);
         var second = top.Select(p => CpuTime(p.Pid)).ToList();
         double wall = clock.Elapsed.TotalMilliseconds * Environment.ProcessorCount;
         return top.Select((p, i) => new ProcessVM

@@ -65,5 +65,5 @@ public partial class DiskImageView : UserControl
     /// The button is enabled only while IsBusy; cancelling is left to the view model.
     /// </summary>
     private void Cancel_Click(object? s, RoutedEventArgs e) => Vm?.Cancel();
-    private void Relaunch_Click(object? s, RoutedEventArgs e) => LCleanerGUI.Core.Admin.Relaunch();
+    private void Relaunch_Click(object? s, RoutedEventArgs e) => Admin.Relaunch();
 }

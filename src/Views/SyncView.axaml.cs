@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using LCleanerGUI.Views;
+using LCleanerGUI.ViewModels;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -13,7 +13,7 @@ public partial class SyncView : UserControl
 {
     public SyncView() => InitializeComponent();
 
-    private LCleanerGUI.ViewModels.SyncViewModel? Vm => DataContext as LCleanerGUI.ViewModels.SyncViewModel;
+    private SyncViewModel? Vm => DataContext as SyncViewModel;
 
     private async Task<string?> PickFolder(string title)
     {
