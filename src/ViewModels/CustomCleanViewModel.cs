@@ -12,7 +12,6 @@ using LCleanerGUI.Core;
 
 namespace LCleanerGUI.ViewModels;
 
-// ── Item/Category logic VM ────────────────────────────────────────────────────
 public class CustomCleanViewModel : ViewModelBase
 {
     private string _activeTab = "windows";
@@ -366,8 +365,8 @@ public class CustomCleanViewModel : ViewModelBase
                     list.Add(new FoundFileVM { Category="Windows", CategoryIcon="📁", Description="Explorateur — Cache miniatures", Path=expl, ActualPath=Path.Combine(expl, "*.db"), Size=size, SizeText=FileHelper.FormatSize(size), FileCount=count, FileCountText=$"{count} fich." });
             }
         }
-        Collect(Path.Combine([roamApp, "Microsoft", "Windows", "Recent", "AutomaticDestinations"]), "Windows","📁","Explorateur — Jump Lists auto", "win_jumplists");
-        Collect(Path.Combine([roamApp, "Microsoft", "Windows", "Recent", "CustomDestinations"]),  "Windows","📁","Explorateur — Jump Lists perso","win_jumplists_custom");
+        Collect(Path.Combine(roamApp, "Microsoft", "Windows", "Recent", "AutomaticDestinations"), "Windows","📁","Explorateur — Jump Lists auto", "win_jumplists");
+        Collect(Path.Combine(roamApp, "Microsoft", "Windows", "Recent", "CustomDestinations"),    "Windows","📁","Explorateur — Jump Lists perso","win_jumplists_custom");
         if (keys.Contains("win_recycle"))
         {
             stepIdx++;
@@ -391,34 +390,34 @@ public class CustomCleanViewModel : ViewModelBase
         // marker. It is recognised by that marker when cleaning.
         if (keys.Contains("win_clipboard")) { stepIdx++; list.Add(new FoundFileVM { Category="Windows", CategoryIcon="⚙️", Description="Système — Presse-papier (Clipboard)", Path="(presse-papier système)", ActualPath="__clipboard__", Size=0, SizeText="—", FileCount=0, FileCountText="—" }); }
         Collect(Path.Combine(winDir, "Minidump"),        "Windows","⚙️","Système — Dumps mémoire (Minidumps)",  "sys_minidump");
-        Collect(Path.Combine([localApp, "Microsoft", "Windows", "WER"]), "Windows","⚙️","Système — Rapports d'erreurs", "win_errreports");
-        Collect(Path.Combine([roamApp,  "Microsoft", "Windows", "WER"]), "Windows","⚙️","Système — Rapports d'erreurs (Roaming)","win_errreports");
+        Collect(Path.Combine(localApp, "Microsoft", "Windows", "WER"), "Windows","⚙️","Système — Rapports d'erreurs", "win_errreports");
+        Collect(Path.Combine(roamApp,  "Microsoft", "Windows", "WER"), "Windows","⚙️","Système — Rapports d'erreurs (Roaming)","win_errreports");
         Collect(Path.Combine(winDir, "Logs"),            "Windows","⚙️","Système — Journaux Windows",           "sys_logs");
-        Collect(Path.Combine([winDir, "SoftwareDistribution", "Download"]), "Windows","⚙️","Système — Cache Windows Update","sys_winupd");
+        Collect(Path.Combine(winDir, "SoftwareDistribution", "Download"), "Windows","⚙️","Système — Cache Windows Update","sys_winupd");
         Collect(Path.Combine(winDir, "Prefetch"),        "Windows","⚙️","Système — Prefetch",                   "win_prefetch");
         // Event logs get the same zero-size marker treatment, keyed "__evtlogs__".
         if (keys.Contains("win_evtlogs")) { stepIdx++; list.Add(new FoundFileVM { Category="Windows", CategoryIcon="⚙️", Description="Système — Journaux d'événements Windows", Path="(wevtutil cl)", ActualPath="__evtlogs__", Size=0, SizeText="—", FileCount=0, FileCountText="à nettoyer" }); }
 
         // ── Applications: Firefox profiles ───────────────────────
-        var ffProfiles1 = Path.Combine(roamApp,  "Mozilla", "Firefox", "Profiles");
-        var ffProfiles2 = Path.Combine(localApp, "Mozilla", "Firefox", "Profiles");
+        var roamingProfiles = Path.Combine(roamApp,  "Mozilla", "Firefox", "Profiles");
+        var localProfiles   = Path.Combine(localApp, "Mozilla", "Firefox", "Profiles");
         // Firefox profiles can live under both Roaming and Local. Each existing root is walked,
         // and every profile folder is scanned separately.
-        foreach (var profilesDir in new[] { ffProfiles1, ffProfiles2 })
+        foreach (var profilesDir in new[] { roamingProfiles, localProfiles })
         {
             if (!Directory.Exists(profilesDir)) continue;
             foreach (var profile in Directory.GetDirectories(profilesDir))
             {
                 Collect(Path.Combine(profile, "cache2"),              "Applications","🦊","Firefox — Cache",          "ff_cache");
                 Collect(Path.Combine(profile, "sessionstore-backups"),"Applications","🦊","Firefox — Session backup",  "ff_session");
-                Collect(Path.Combine([profile, "storage", "temporary"]),"Applications","🦊","Firefox — Storage temporaire","ff_storage");
+                Collect(Path.Combine(profile, "storage", "temporary"),"Applications","🦊","Firefox — Storage temporaire","ff_storage");
                 CollectFile(Path.Combine(profile, "cookies.sqlite"),  "Applications","🦊","Firefox — Cookies",       "ff_cookies");
                 CollectFile(Path.Combine(profile, "places.sqlite"),   "Applications","🦊","Firefox — Historique",    "ff_history");
             }
         }
 
         // ── Chrome ────────────────────────────────────────────────
-        var chromeBase = Path.Combine([localApp, "Google", "Chrome", "User Data", "Default"]);
+        var chromeBase = Path.Combine(localApp, "Google", "Chrome", "User Data", "Default");
         Collect(Path.Combine(chromeBase, "Cache"),         "Applications","🔵","Google Chrome — Cache",   "chrome_cache");
         Collect(Path.Combine(chromeBase, "Code Cache"),    "Applications","🔵","Google Chrome — Cache JS","chrome_js");
         Collect(Path.Combine(chromeBase, "GPUCache"),      "Applications","🔵","Google Chrome — Cache GPU","chrome_gpu");
@@ -426,53 +425,53 @@ public class CustomCleanViewModel : ViewModelBase
         CollectFile(Path.Combine(chromeBase, "History"),   "Applications","🔵","Google Chrome — Historique","chrome_history");
 
         // ── Edge ──────────────────────────────────────────────────
-        var edgeBase = Path.Combine([localApp, "Microsoft", "Edge", "User Data", "Default"]);
+        var edgeBase = Path.Combine(localApp, "Microsoft", "Edge", "User Data", "Default");
         Collect(Path.Combine(edgeBase, "Cache"),         "Applications","🔷","Microsoft Edge — Cache",   "edge_cache");
         Collect(Path.Combine(edgeBase, "Code Cache"),    "Applications","🔷","Microsoft Edge — Cache JS","edge_js");
         CollectFile(Path.Combine(edgeBase, "Cookies"),   "Applications","🔷","Microsoft Edge — Cookies", "edge_cookies");
 
         // ── Brave ─────────────────────────────────────────────────
-        var braveBase = Path.Combine([localApp, "BraveSoftware", "Brave-Browser", "User Data", "Default"]);
+        var braveBase = Path.Combine(localApp, "BraveSoftware", "Brave-Browser", "User Data", "Default");
         Collect(Path.Combine(braveBase, "Cache"),        "Applications","🦁","Brave — Cache",            "brave_cache");
         Collect(Path.Combine(braveBase, "Code Cache"),   "Applications","🦁","Brave — Cache JS",         "brave_js");
 
         // ── Opera ─────────────────────────────────────────────────
-        Collect(Path.Combine([roamApp, "Opera Software", "Opera Stable", "Cache"]),"Applications","🔴","Opera — Cache", "opera_cache");
+        Collect(Path.Combine(roamApp, "Opera Software", "Opera Stable", "Cache"),"Applications","🔴","Opera — Cache", "opera_cache");
 
         // ── Office / Teams / Discord / etc. ───────────────────────
-        var msOffice = Path.Combine([localApp, "Microsoft", "Office", "16.0", "OfficeFileCache"]);
+        var msOffice = Path.Combine(localApp, "Microsoft", "Office", "16.0", "OfficeFileCache");
         Collect(msOffice,                                "Applications","📦","Office — Cache fichiers",  "ms_office_cache");
-        Collect(Path.Combine([roamApp, "Microsoft", "Teams", "Cache"]),        "Applications","📦","Teams — Cache",          "teams_cache");
-        Collect(Path.Combine([roamApp, "Microsoft", "Teams", "blob_storage"]),"Applications","📦","Teams — Blob storage",   "teams_cache");
+        Collect(Path.Combine(roamApp, "Microsoft", "Teams", "Cache"),          "Applications","📦","Teams — Cache",          "teams_cache");
+        Collect(Path.Combine(roamApp, "Microsoft", "Teams", "blob_storage"),"Applications","📦","Teams — Blob storage",   "teams_cache");
         Collect(Path.Combine(roamApp, "discord", "Cache"),                     "Applications","📦","Discord — Cache",        "discord_cache");
         Collect(Path.Combine(roamApp, "discord", "Code Cache"),                "Applications","📦","Discord — Code Cache",   "discord_cache");
-        Collect(Path.Combine([localApp, "Spotify", "Data"]),                   "Applications","📦","Spotify — Cache",        "spotify_cache");
-        Collect(Path.Combine([localApp, "Adobe", "Common", "Media Cache"]),    "Applications","📦","Adobe — Media Cache",    "adobe_cache");
-        Collect(Path.Combine([roamApp, "Zoom", "Logs"]),                       "Applications","📦","Zoom — Logs",             "zoom_logs");
-        Collect(Path.Combine([localApp, "slack", "Cache"]),                    "Applications","📦","Slack — Cache",           "slack_cache");
-        Collect(Path.Combine([roamApp, "WhatsApp", "Cache"]),                  "Applications","📦","WhatsApp — Cache",        "whatsapp_cache");
+        Collect(Path.Combine(localApp, "Spotify", "Data"),                     "Applications","📦","Spotify — Cache",        "spotify_cache");
+        Collect(Path.Combine(localApp, "Adobe", "Common", "Media Cache"),      "Applications","📦","Adobe — Media Cache",    "adobe_cache");
+        Collect(Path.Combine(roamApp, "Zoom", "Logs"),                         "Applications","📦","Zoom — Logs",             "zoom_logs");
+        Collect(Path.Combine(localApp, "slack", "Cache"),                      "Applications","📦","Slack — Cache",           "slack_cache");
+        Collect(Path.Combine(roamApp, "WhatsApp", "Cache"),                    "Applications","📦","WhatsApp — Cache",        "whatsapp_cache");
 
         // ── Dev ───────────────────────────────────────────────────
-        Collect(Path.Combine([roamApp,  "Roaming", "npm-cache"]),              "Dev","📦","npm — Cache",           "dev_npm");
-        Collect(Path.Combine([home, "AppData", "Roaming", "npm-cache"]),       "Dev","📦","npm — Cache",           "dev_npm");
-        Collect(Path.Combine([localApp, "Yarn", "Berry", "cache"]),            "Dev","📦","Yarn — Cache",          "dev_yarn");
-        Collect(Path.Combine([localApp, "Yarn", "cache"]),                     "Dev","📦","Yarn — Cache (classique)", "dev_yarn");
-        Collect(Path.Combine([localApp, "pnpm", "store"]),                     "Dev","📦","pnpm — Store",          "dev_pnpm");
-        Collect(Path.Combine([localApp, "pip", "cache"]),                      "Dev","📦","pip — Cache",           "dev_pip");
-        Collect(Path.Combine([home, ".cargo", "registry", "cache"]),           "Dev","📦","Cargo — Registry cache","dev_cargo");
-        Collect(Path.Combine([home, ".cargo", "git"]),                         "Dev","📦","Cargo — Git cache",     "dev_cargo");
-        Collect(Path.Combine([localApp, "NuGet", "v3-cache"]),                 "Dev","📦","NuGet — Cache v3",      "dev_nuget");
-        Collect(Path.Combine([home, "go", "pkg", "mod", "cache"]),             "Dev","📦","Go — Module cache",     "dev_go");
-        Collect(Path.Combine([roamApp,  "Composer", "cache"]),                 "Dev","📦","Composer PHP — Cache",  "dev_composer");
-        Collect(Path.Combine([home, ".gradle", "caches"]),                     "Dev","🔨","Gradle — Caches",       "dev_gradle");
-        Collect(Path.Combine([home, ".m2", "repository"]),                     "Dev","🔨","Maven — Repository",    "dev_maven");
+        Collect(Path.Combine(roamApp,  "Roaming", "npm-cache"),                "Dev","📦","npm — Cache",           "dev_npm");
+        Collect(Path.Combine(home, "AppData", "Roaming", "npm-cache"),         "Dev","📦","npm — Cache",           "dev_npm");
+        Collect(Path.Combine(localApp, "Yarn", "Berry", "cache"),              "Dev","📦","Yarn — Cache",          "dev_yarn");
+        Collect(Path.Combine(localApp, "Yarn", "cache"),                       "Dev","📦","Yarn — Cache (classique)", "dev_yarn");
+        Collect(Path.Combine(localApp, "pnpm", "store"),                       "Dev","📦","pnpm — Store",          "dev_pnpm");
+        Collect(Path.Combine(localApp, "pip", "cache"),                        "Dev","📦","pip — Cache",           "dev_pip");
+        Collect(Path.Combine(home, ".cargo", "registry", "cache"),             "Dev","📦","Cargo — Registry cache","dev_cargo");
+        Collect(Path.Combine(home, ".cargo", "git"),                           "Dev","📦","Cargo — Git cache",     "dev_cargo");
+        Collect(Path.Combine(localApp, "NuGet", "v3-cache"),                   "Dev","📦","NuGet — Cache v3",      "dev_nuget");
+        Collect(Path.Combine(home, "go", "pkg", "mod", "cache"),               "Dev","📦","Go — Module cache",     "dev_go");
+        Collect(Path.Combine(roamApp,  "Composer", "cache"),                   "Dev","📦","Composer PHP — Cache",  "dev_composer");
+        Collect(Path.Combine(home, ".gradle", "caches"),                       "Dev","🔨","Gradle — Caches",       "dev_gradle");
+        Collect(Path.Combine(home, ".m2", "repository"),                       "Dev","🔨","Maven — Repository",    "dev_maven");
         // Same as above: this key has no scan here, so it only advances the step counter.
         if (keys.Contains("dev_dotnet_obj")) { stepIdx++; }
-        Collect(Path.Combine([localApp, "Microsoft", "VisualStudio"]),         "Dev","💻","Visual Studio — Cache", "vs_cache");
-        Collect(Path.Combine([localApp, "JetBrains"]),                         "Dev","💻","JetBrains — Cache",     "jetbrains_cache");
-        Collect(Path.Combine([roamApp,  "Code", "User", "workspaceStorage"]),  "Dev","💻","VS Code — Workspace storage", "vscode_storage");
-        Collect(Path.Combine([roamApp,  "Roaming", "Code", "logs"]),           "Dev","💻","VS Code — Logs",        "vscode_logs");
-        Collect(Path.Combine([home, "AppData", "Roaming", "Code", "logs"]),    "Dev","💻","VS Code — Logs",        "vscode_logs");
+        Collect(Path.Combine(localApp, "Microsoft", "VisualStudio"),           "Dev","💻","Visual Studio — Cache", "vs_cache");
+        Collect(Path.Combine(localApp, "JetBrains"),                           "Dev","💻","JetBrains — Cache",     "jetbrains_cache");
+        Collect(Path.Combine(roamApp,  "Code", "User", "workspaceStorage"),    "Dev","💻","VS Code — Workspace storage", "vscode_storage");
+        Collect(Path.Combine(roamApp,  "Roaming", "Code", "logs"),             "Dev","💻","VS Code — Logs",        "vscode_logs");
+        Collect(Path.Combine(home, "AppData", "Roaming", "Code", "logs"),      "Dev","💻","VS Code — Logs",        "vscode_logs");
 
         return list;
 
@@ -505,7 +504,7 @@ public class CustomCleanViewModel : ViewModelBase
                 {
                     Category     = category,
                     CategoryIcon = icon,
-                    Description  = desc ?? "",
+                    Description  = desc,
                     Path         = path.Length > 65 ? "…" + path[^62..] : path,
                     ActualPath   = path,
                     Size         = size,
