@@ -18,22 +18,22 @@ public class PrivacyCleaner : ICleanModule
         // Each platform has its own set of locations. Nothing from the other platform is scanned.
         if (FileHelper.IsWindows)
         {
-            progress?.Report($"Historique PowerShell...");
+            progress?.Report("Historique PowerShell...");
             ScanWindowsHistory(result);
-            progress?.Report($"Fichiers récents Windows...");
+            progress?.Report("Fichiers récents Windows...");
             ScanWindowsRecent(result);
-            progress?.Report($"Jump lists...");
+            progress?.Report("Jump lists...");
             ScanWindowsJumpLists(result);
-            progress?.Report($"Corbeille...");
+            progress?.Report("Corbeille...");
             ScanWindowsTrash(result);
         }
         else
         {
-            progress?.Report($"Historique shell...");
+            progress?.Report("Historique shell...");
             ScanShellHistory(result);
-            progress?.Report($"Fichiers récents...");
+            progress?.Report("Fichiers récents...");
             ScanRecentFiles(result);
-            progress?.Report($"Corbeilles...");
+            progress?.Report("Corbeilles...");
             ScanAllTrash(result);
         }
 
